@@ -7,7 +7,7 @@ using Flow.Core.Utilities;
 using Flow.Core.WinSDKHelpers;
 using FlowTraySkin;
 using FlowTraySkin.Resources.Templates;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -101,6 +101,7 @@ namespace FlowTray
                 try
                 {
                     mTaskBar = (TaskbarIcon)FindResource("FlowNotifyIcon");
+                    mTaskBar.ForceCreate(false);
                     mTaskBar.DataContext = mCommands;
 
                     if (SharedUtils.IsUWP)

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FlowTray
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Media;
+
+namespace FlowTraySkin
+{
+    public static class Helper
+    {
+        /// <summary>The first visual descendant of type T, depth first, or null.</summary>
+        public static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                T found = child as T ?? FindVisualChild<T>(child);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -379,20 +379,20 @@ namespace FlowTray
                                     listItem.IsEnabled = !endpoint.IsUnplugged;
                                     if (endpoint.IsUnplugged)
                                     {
-                                        mEndpointVol[i].Slider = (HPSlider)dataTemplate.FindName("sliderVolume", listItemVisual);
-                                        mEndpointVol[i].Slider.Value = endpoint.epVolume.Volume;
+                                        ep.Slider = (HPSlider)dataTemplate.FindName("sliderVolume", listItemVisual);
+                                        ep.Slider.Value = endpoint.epVolume.Volume;
 
-                                        endpoint.epVolume.ExternalVolumeChanged += new EndpointVolume.ExternalVolumeChangedDelegate(mEndpointVol[i].externalVolume_ValueChanged);
+                                        endpoint.epVolume.ExternalVolumeChanged += new EndpointVolume.ExternalVolumeChangedDelegate(ep.externalVolume_ValueChanged);
                                         endpoint.epVolume.MonitorUnplugEP();
                                     }
                                     else
                                     {
-                                        mEndpointVol[i].Slider = (HPSlider)dataTemplate.FindName("sliderVolume", listItemVisual);
-                                        mEndpointVol[i].Slider.ValueChanged += @mEndpointVol[i].sliderVolume_ValueChanged;
-                                        mEndpointVol[i].Slider.OnDragStarted += mEndpointVol[i].OnSliderDragStarted;
-                                        mEndpointVol[i].Slider.OnDragCompleted += mEndpointVol[i].OnSliderDragCompleted;
-                                        endpoint.epVolume.ExternalVolumeChanged += new EndpointVolume.ExternalVolumeChangedDelegate(mEndpointVol[i].externalVolume_ValueChanged);
-                                        mEndpointVol[i].Slider.Value = endpoint.epVolume.Volume;
+                                        ep.Slider = (HPSlider)dataTemplate.FindName("sliderVolume", listItemVisual);
+                                        ep.Slider.ValueChanged += ep.sliderVolume_ValueChanged;
+                                        ep.Slider.OnDragStarted += ep.OnSliderDragStarted;
+                                        ep.Slider.OnDragCompleted += ep.OnSliderDragCompleted;
+                                        endpoint.epVolume.ExternalVolumeChanged += new EndpointVolume.ExternalVolumeChangedDelegate(ep.externalVolume_ValueChanged);
+                                        ep.Slider.Value = endpoint.epVolume.Volume;
                                     }
 
                                     TextBlock tbTitle = (TextBlock)dataTemplate.FindName("tbTitle", listItemVisual);
@@ -419,7 +419,7 @@ namespace FlowTray
                     {
                         FlowLog.Log("FlowTray:MainWindow:ResetEndpointList()", Severity.Error, ee);
                         if (!error)
-                            ResetEndpointList(true);
+                            ResetEndpointList(true, clear);
                     }
                 }));
             }
@@ -715,7 +715,7 @@ namespace FlowTray
                                 WorkingDirectory = Path.GetDirectoryName(path),
                                 Arguments = AUMID + " /startapp=sa3"
                             };
-                            var process = Process.Start(pInfo);
+                            var process = new Process() { StartInfo = pInfo };
                             process.Start();
                             FlowLog.Log("FlowTray:MainWindow:OpenSmartAudioGui()", Severity.Info, "Launch UWP SmartAudio");
                         }
@@ -729,7 +729,7 @@ namespace FlowTray
                             WorkingDirectory = Path.GetDirectoryName(path),
                             Arguments = "/controlpanel"
                         };
-                        var process = Process.Start(pInfo);
+                        var process = new Process() { StartInfo = pInfo };
                         process.Start();
                         FlowLog.Log("FlowTray:MainWindow:OpenSmartAudioGui()", Severity.Info, "Launch SmartAudio");
                     }
@@ -913,7 +913,7 @@ namespace FlowTray
                 this.LayoutTransform = null;
 
                 this.UpdateLayout();
-                bdrAdd.Width = defaultWindowWidth / 2;
+                bdrAdd.Width = bdrAdd.Width == 0 ? 0 : defaultWindowWidth / 2;
                 bdrMain.Width = defaultWindowWidth / 2;
 
                 //do this first
@@ -935,6 +935,10 @@ namespace FlowTray
                 this.UpdateLayout();
 
                 _halfWindowWidth = this.Width / 2;
+                if (bdrAdd.Width == 0)
+                {
+                    this.Width -= this.HalfWindowWidth;
+                }
 
                 SetWindowPosition();
                 UpdateFontSize();

@@ -206,7 +206,7 @@ namespace FlowTray
         {
             try
             {
-                var cmdLines = new CommandLine(Environment.GetCommandLineArgs());
+                new CommandLine(Environment.GetCommandLineArgs());
 
                 if (CommandLine.UninstallInProgress)
                 {
@@ -223,13 +223,13 @@ namespace FlowTray
                 var localProcessName = Assembly.GetEntryAssembly().Location;
                 var currentProcess = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(localProcessName));
                 int session = Process.GetCurrentProcess().SessionId;
-                CommandLine.FlowAlreadyOpen = currentProcess.Where(c => c.SessionId == session).ToArray<Process>().Count() > 1;
+                CommandLine.FlowAlreadyOpen = currentProcess.Where(c => c.SessionId == session).Count() > 1;
                 if (CommandLine.FlowAlreadyOpen && !CommandLine.ErrorRelaunch)
                 {
                     if (SharedUtils.IsUWP)
                     {
                         RegistryUtils.IsAvailable();
-                        RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", 0x00020000);
+                        RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", (int)GlobalDefinitions.UtilValues.ActivateFlowTray);
                     }
                     return false;
                 }
@@ -451,7 +451,7 @@ namespace FlowTray
                 }
                 if (prev > 2)
                 {
-                    ((System.Windows.Controls.Image)imgProgress).Width = 0;
+                    progressBar.Width = 0;
                 }
             }
         }
@@ -463,11 +463,9 @@ namespace FlowTray
                 Dispatcher.Invoke(() => GetIcon(icon));
                 return;
             }
-            Uri iconUri = null;
+            Uri iconUri = new Uri("pack://application:,,,/FlowTraySkin;component/Resources/Icons/" + (SharedUtils.BrandingType == 0 ? "Branding1.ico" : "Branding2.ico"), UriKind.Absolute);
 
-            iconUri = new Uri("pack://application:,,,/FlowTraySkin;component/Resources/Icons/" + (SharedUtils.BrandingType == 0 ? "Branding1.ico" : "Branding2.ico"), UriKind.Absolute);
-
-            this.mTaskBar.IconSource = (ImageSource)BitmapFrame.Create(iconUri);
+            this.mTaskBar.IconSource = BitmapFrame.Create(iconUri);
         }
 
         #endregion
@@ -574,8 +572,8 @@ namespace FlowTray
                 return;
             }
             
-            ((ContextMenu)contextMenu).DataContext = mCommands;
-            lvEndpoints.ContextMenu = ((ContextMenu)contextMenu);
+            contextMenu.DataContext = mCommands;
+            lvEndpoints.ContextMenu = contextMenu;
         }
         private void btnAbout_Click(object sender, RoutedEventArgs e)
         {
@@ -598,7 +596,7 @@ namespace FlowTray
 
         private void btnEpConnected_Click(object sender, RoutedEventArgs e)
         {
-            string nm = (sender as Button).Name.ToString();
+            string nm = (sender as Button).Name;
 
             if (nm == btnEpConnected.Name)
             {
@@ -736,13 +734,13 @@ namespace FlowTray
                     Thread updateRegistry = new Thread(() =>
                     {
                         Thread.Sleep(4500);
-                        RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", (int)newTab);
+                        RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", newTab);
                     });
                     updateRegistry.Start();
                 }
                 else
                 {
-                    RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", (int)newTab);
+                    RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", newTab);
                     FlowLog.Log("FlowTray:MainWindow:OpenSmartAudioGui()", Severity.Info, "Activate SmartAudio");
                 }
             }
@@ -770,7 +768,7 @@ namespace FlowTray
         #region Registry Monitoring
         void OnRegistryKeyChanged(object sender, EventArgs e)
         {
-            int newValue = (int)((RegistryMonitor<int>.RegistryValueEventArgs)e).valueAfter;
+            int newValue = ((RegistryMonitor<int>.RegistryValueEventArgs)e).valueAfter;
             string type = ((RegistryMonitor<int>)sender)._registryValueName;
             Thread ListenRegistry = new Thread(() =>
             {
@@ -1106,9 +1104,9 @@ namespace FlowTray
                                 grid1.Background = SystemColors.DesktopBrush;
                                 tbMain1.Foreground = SystemColors.HighlightTextBrush;
                                 tbMain2.Foreground = SystemColors.HighlightTextBrush;
-                                tbMain3.Foreground = SystemColors.HighlightTextBrush; ;
-                                tbMain4.Foreground = SystemColors.HighlightTextBrush; ;
-                                tbMain5.Foreground = SystemColors.HighlightTextBrush; ;
+                                tbMain3.Foreground = SystemColors.HighlightTextBrush;
+                                tbMain4.Foreground = SystemColors.HighlightTextBrush;
+                                tbMain5.Foreground = SystemColors.HighlightTextBrush;
                                 tbFollower.Foreground = SystemColors.HighlightTextBrush;
 
 

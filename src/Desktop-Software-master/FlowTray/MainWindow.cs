@@ -237,12 +237,12 @@ namespace FlowTray
                 #region Set Locale
                 // Determine and set locale
                 SetLocalization localizer = new SetLocalization();
-                string uI = CultureInfo.CurrentUICulture.Name;
-                localizer.SetLocale(uI, 1);
-                if (uI != CultureInfo.CurrentUICulture.Name)
+                string uiCulture = CultureInfo.CurrentUICulture.Name;
+                localizer.SetLocale(uiCulture, 1);
+                if (uiCulture != CultureInfo.CurrentUICulture.Name)
                 {
-                    CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(uI);
-                    CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(uI);
+                    CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(uiCulture);
+                    CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(uiCulture);
                 }
 
                 Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
@@ -396,7 +396,7 @@ namespace FlowTray
                                     }
 
                                     TextBlock tbTitle = (TextBlock)dataTemplate.FindName("tbTitle", listItemVisual);
-                                    tbTitle.FontSize = new FontSizeHelper(tbTitle, 11, (int)tbTitle.ActualHeight, (int)tbTitle.ActualWidth)._return;
+                                    tbTitle.FontSize = new FontSizeHelper(tbTitle, 11, (int)tbTitle.ActualHeight, (int)tbTitle.ActualWidth).FontSize;
                                     tbTitle.Text = (endpoint.IsUSB2 || endpoint.IsBluetooth || endpoint.IsHdmi || endpoint.IsUnknown) ? endpoint.Name : endpoint.ShortName;
 
                                     ep.muteImage = (System.Windows.Controls.Image)dataTemplate.FindName("imgMute", listItemVisual);
@@ -770,7 +770,7 @@ namespace FlowTray
         {
             int newValue = ((RegistryMonitor<int>.RegistryValueEventArgs)e).valueAfter;
             string type = ((RegistryMonitor<int>)sender)._registryValueName;
-            Thread ListenRegistry = new Thread(() =>
+            Thread listenRegistry = new Thread(() =>
             {
                 Monitor.Enter(MainWindow.regMonitorLock);
                 try
@@ -814,7 +814,7 @@ namespace FlowTray
                     Monitor.Exit(MainWindow.regMonitorLock);
                 }
             });
-            ListenRegistry.Start();
+            listenRegistry.Start();
         }
         private void SetEditModeImage(GlobalDefinitions.OutputModeValues newVal)
         {
@@ -950,64 +950,64 @@ namespace FlowTray
 
         private void UpdateFontSize()
         {
-            tbHpTitle.FontSize = new FontSizeHelper(tbHpTitle, 14, (int)tbHpTitle.ActualHeight, (int)tbHpTitle.ActualWidth)._return;
+            tbHpTitle.FontSize = new FontSizeHelper(tbHpTitle, 14, (int)tbHpTitle.ActualHeight, (int)tbHpTitle.ActualWidth).FontSize;
 
-            tbFollower.FontSize = new FontSizeHelper(tbFollower, 12, (int)tbFollower.ActualHeight, (int)tbFollower.ActualWidth)._return;
+            tbFollower.FontSize = new FontSizeHelper(tbFollower, 12, (int)tbFollower.ActualHeight, (int)tbFollower.ActualWidth).FontSize;
 
-            tbPage1Blk1.FontSize = new FontSizeHelper(tbPage1Blk1, 10, (int)tbPage1Blk1.ActualHeight, (int)tbPage1Blk1.ActualWidth)._return;
+            tbPage1Blk1.FontSize = new FontSizeHelper(tbPage1Blk1, 10, (int)tbPage1Blk1.ActualHeight, (int)tbPage1Blk1.ActualWidth).FontSize;
 
-            tbPage1Blk3.FontSize = new FontSizeHelper(tbPage1Blk3, 10, (int)tbPage1Blk3.ActualHeight, (int)tbPage1Blk3.ActualWidth)._return;
+            tbPage1Blk3.FontSize = new FontSizeHelper(tbPage1Blk3, 10, (int)tbPage1Blk3.ActualHeight, (int)tbPage1Blk3.ActualWidth).FontSize;
 
-            tbFollowerDesc.FontSize = new FontSizeHelper(tbFollowerDesc, 10, (int)tbFollowerDesc.ActualHeight, (int)tbFollowerDesc.ActualWidth)._return;
-
-
-            tbMain7.FontSize = new FontSizeHelper(tbMain7, 20, (int)gdMain7.ActualHeight, (int)gdMain7.ActualWidth)._return;
-
-            tbMain8.FontSize = new FontSizeHelper(tbMain8, 14, (int)gdMain8.ActualHeight, (int)gdMain8.ActualWidth)._return;
-
-            tbMain9.FontSize = new FontSizeHelper(tbMain9, 14, (int)gdMain9.ActualHeight, (int)gdMain9.ActualWidth)._return;
-            tbMain91.FontSize = new FontSizeHelper(tbMain91, 14, (int)gdMain91.ActualHeight, (int)gdMain91.ActualWidth)._return;
-
-            tbPage2Blk1.FontSize = new FontSizeHelper(tbPage2Blk1, 18, (int)gdPage2Blk1.ActualHeight, (int)gdPage2Blk1.ActualWidth)._return;
-            tbPage2Blk2.FontSize = new FontSizeHelper(tbPage2Blk2, 14, (int)gdPage2Blk2.ActualHeight, (int)gdPage2Blk2.ActualWidth)._return;
-            tbPage2Blk3.FontSize = new FontSizeHelper(tbPage2Blk3, 14, (int)gdPage2Blk3.ActualHeight, (int)gdPage2Blk3.ActualWidth)._return;
-            tbPage2Blk4.FontSize = new FontSizeHelper(tbPage2Blk4, 14, (int)gdPage2Blk4.ActualHeight, (int)gdPage2Blk4.ActualWidth)._return;
+            tbFollowerDesc.FontSize = new FontSizeHelper(tbFollowerDesc, 10, (int)tbFollowerDesc.ActualHeight, (int)tbFollowerDesc.ActualWidth).FontSize;
 
 
-            tbMain10.FontSize = new FontSizeHelper(tbMain10, 20, (int)gdMain10.ActualHeight, (int)gdMain10.ActualWidth)._return;
+            tbMain7.FontSize = new FontSizeHelper(tbMain7, 20, (int)gdMain7.ActualHeight, (int)gdMain7.ActualWidth).FontSize;
 
-            tbMain11.FontSize = new FontSizeHelper(tbMain11, 18, (int)gdMain11.ActualHeight, (int)gdMain11.ActualWidth)._return;
+            tbMain8.FontSize = new FontSizeHelper(tbMain8, 14, (int)gdMain8.ActualHeight, (int)gdMain8.ActualWidth).FontSize;
 
-            tbMain12.FontSize = new FontSizeHelper(tbMain12, 14, (int)gdMain12.ActualHeight, (int)gdMain12.ActualWidth)._return;
+            tbMain9.FontSize = new FontSizeHelper(tbMain9, 14, (int)gdMain9.ActualHeight, (int)gdMain9.ActualWidth).FontSize;
+            tbMain91.FontSize = new FontSizeHelper(tbMain91, 14, (int)gdMain91.ActualHeight, (int)gdMain91.ActualWidth).FontSize;
 
-
-            tbPage3Blk1.FontSize = new FontSizeHelper(tbPage3Blk1, 18, (int)gdPage3Blk1.ActualHeight, (int)gdPage3Blk1.ActualWidth)._return;
-
-            tbPage3Blk2.FontSize = new FontSizeHelper(tbPage3Blk2, 14, (int)gdPage3Blk2.ActualHeight, (int)gdPage3Blk2.ActualWidth)._return;
-
-
-            tbMain13.FontSize = new FontSizeHelper(tbMain13, 20, (int)gdMain13.ActualHeight, (int)gdMain13.ActualWidth)._return;
-
-            tbMain14.FontSize = new FontSizeHelper(tbMain14, 17, (int)gdMain14.ActualHeight, (int)gdMain14.ActualWidth)._return;
-
-            tbMain15.FontSize = new FontSizeHelper(tbMain15, 14, (int)gdMain15.ActualHeight, (int)gdMain15.ActualWidth)._return;
-
-            tbPage4Blk1.FontSize = new FontSizeHelper(tbPage4Blk1, 18, (int)gdPage4Blk1.ActualHeight, (int)gdPage4Blk1.ActualWidth)._return;
-
-            tbPage4Blk2.FontSize = new FontSizeHelper(tbPage4Blk2, 14, (int)gdPage4Blk2.ActualHeight, (int)gdPage4Blk2.ActualWidth)._return;
+            tbPage2Blk1.FontSize = new FontSizeHelper(tbPage2Blk1, 18, (int)gdPage2Blk1.ActualHeight, (int)gdPage2Blk1.ActualWidth).FontSize;
+            tbPage2Blk2.FontSize = new FontSizeHelper(tbPage2Blk2, 14, (int)gdPage2Blk2.ActualHeight, (int)gdPage2Blk2.ActualWidth).FontSize;
+            tbPage2Blk3.FontSize = new FontSizeHelper(tbPage2Blk3, 14, (int)gdPage2Blk3.ActualHeight, (int)gdPage2Blk3.ActualWidth).FontSize;
+            tbPage2Blk4.FontSize = new FontSizeHelper(tbPage2Blk4, 14, (int)gdPage2Blk4.ActualHeight, (int)gdPage2Blk4.ActualWidth).FontSize;
 
 
-            tbSoundMode.FontSize = new FontSizeHelper(tbSoundMode, 12, (int)gdSoundMode.ActualHeight, (int)gdSoundMode.ActualWidth)._return;
+            tbMain10.FontSize = new FontSizeHelper(tbMain10, 20, (int)gdMain10.ActualHeight, (int)gdMain10.ActualWidth).FontSize;
+
+            tbMain11.FontSize = new FontSizeHelper(tbMain11, 18, (int)gdMain11.ActualHeight, (int)gdMain11.ActualWidth).FontSize;
+
+            tbMain12.FontSize = new FontSizeHelper(tbMain12, 14, (int)gdMain12.ActualHeight, (int)gdMain12.ActualWidth).FontSize;
+
+
+            tbPage3Blk1.FontSize = new FontSizeHelper(tbPage3Blk1, 18, (int)gdPage3Blk1.ActualHeight, (int)gdPage3Blk1.ActualWidth).FontSize;
+
+            tbPage3Blk2.FontSize = new FontSizeHelper(tbPage3Blk2, 14, (int)gdPage3Blk2.ActualHeight, (int)gdPage3Blk2.ActualWidth).FontSize;
+
+
+            tbMain13.FontSize = new FontSizeHelper(tbMain13, 20, (int)gdMain13.ActualHeight, (int)gdMain13.ActualWidth).FontSize;
+
+            tbMain14.FontSize = new FontSizeHelper(tbMain14, 17, (int)gdMain14.ActualHeight, (int)gdMain14.ActualWidth).FontSize;
+
+            tbMain15.FontSize = new FontSizeHelper(tbMain15, 14, (int)gdMain15.ActualHeight, (int)gdMain15.ActualWidth).FontSize;
+
+            tbPage4Blk1.FontSize = new FontSizeHelper(tbPage4Blk1, 18, (int)gdPage4Blk1.ActualHeight, (int)gdPage4Blk1.ActualWidth).FontSize;
+
+            tbPage4Blk2.FontSize = new FontSizeHelper(tbPage4Blk2, 14, (int)gdPage4Blk2.ActualHeight, (int)gdPage4Blk2.ActualWidth).FontSize;
+
+
+            tbSoundMode.FontSize = new FontSizeHelper(tbSoundMode, 12, (int)gdSoundMode.ActualHeight, (int)gdSoundMode.ActualWidth).FontSize;
 
 
 
-            tbConnected.FontSize = new FontSizeHelper(tbConnected, 16, (int)gdConnected.ActualHeight, (int)gdConnected.ActualWidth)._return;
+            tbConnected.FontSize = new FontSizeHelper(tbConnected, 16, (int)gdConnected.ActualHeight, (int)gdConnected.ActualWidth).FontSize;
 
-            tbConnected2.FontSize = new FontSizeHelper(tbConnected2, 16, (int)gdConnected.ActualHeight, (int)gdConnected.ActualWidth)._return;
+            tbConnected2.FontSize = new FontSizeHelper(tbConnected2, 16, (int)gdConnected.ActualHeight, (int)gdConnected.ActualWidth).FontSize;
 
-            tbAllDevices.FontSize = new FontSizeHelper(tbAllDevices, 16, (int)gdConnected.ActualHeight, (int)gdConnected.ActualWidth)._return;
+            tbAllDevices.FontSize = new FontSizeHelper(tbAllDevices, 16, (int)gdConnected.ActualHeight, (int)gdConnected.ActualWidth).FontSize;
 
-            tbAllDevices2.FontSize = new FontSizeHelper(tbAllDevices2, 16, (int)gdAllDevices2.ActualHeight, (int)gdAllDevices2.ActualWidth)._return;
+            tbAllDevices2.FontSize = new FontSizeHelper(tbAllDevices2, 16, (int)gdAllDevices2.ActualHeight, (int)gdAllDevices2.ActualWidth).FontSize;
 
         }
 
